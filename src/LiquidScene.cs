@@ -12,7 +12,8 @@ namespace GatherLinkWindows {
   /// Decorative backdrop; excluded from hit testing so it never takes input meant for controls
   /// above it.
   /// </summary>
-  public LiquidScene(Brush background,Color accent,bool animate){ motion=animate; Background=background; ClipToBounds=true; IsHitTestVisible=false; }
+  public LiquidScene(Brush background,Color accent,bool animate){ motion=animate; Background=background; ClipToBounds=true; IsHitTestVisible=false;
+   AddGlow(accent,.18,.22,560,.42); AddGlow(Color.FromRgb(0x8A,0x5C,0xF6),.82,.3,480,.3); AddGlow(Color.FromRgb(0x1F,0xC8,0xB4),.62,.86,520,.24); }
   /// <summary>
   /// x and y are fractions of the scene size that place the orb's centre; alpha runs 0 to 1.
   /// </summary>
