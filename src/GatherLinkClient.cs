@@ -411,18 +411,26 @@ namespace GatherLinkWindows
             var buffer = new byte[65536];
             long copied = 0, lastReport = 0;
             int read;
-            while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+            try
             {
-                // Checked per block so a cancel stops a long copy even when no request is active
-                // to abort.
-                ThrowIfCanceled();
-                output.Write(buffer, 0, read);
-                copied += read;
-                if (progress != null && (copied - lastReport >= 2097152 || (total > 0 && copied >= total)))
+                while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    lastReport = copied;
-                    progress(copied, total);
+                    // Checked per block so a cancel stops a long copy even when no request is active
+                    // to abort.
+                    ThrowIfCanceled();
+                    output.Write(buffer, 0, read);
+                    copied += read;
+                    if (progress != null && (copied - lastReport >= 2097152 || (total > 0 && copied >= total)))
+                    {
+                        lastReport = copied;
+                        progress(copied, total);
+                    }
                 }
+            }
+            catch (Exception error) when (_cancelRequested && !(error is OperationCanceledException))
+            {
+                // The abort breaks the stream under the copy; it is reported as the cancel it is.
+                throw new OperationCanceledException();
             }
             ThrowIfCanceled();
             if (progress != null) progress(copied, total);
