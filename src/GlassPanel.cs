@@ -97,7 +97,7 @@ namespace GatherLinkWindows
                 // Also declared before the closure; the update delegate reads these once Add has
                 // assigned them.
                 SpringValue compression = null, px = null, py = null, light = null;
-                ElasticMotion motion = new ElasticMotion(this, delegate
+                Action update = delegate
                 {
                     Depth = compression.Value;
                     Point pos = new Point(px.Value, py.Value);
@@ -109,7 +109,8 @@ namespace GatherLinkWindows
                     rim.StartPoint = new Point(pos.X * .3 - .15, pos.Y * .3 - .15);
                     rim.EndPoint = new Point(.85 + pos.X * .15, .85 + pos.Y * .15);
                     if (lens != null) lens.Pointer = pos;
-                });
+                };
+                ElasticMotion motion = new ElasticMotion(this, update);
                 compression = motion.Add(0); px = motion.Add(.5); py = motion.Add(.5); light = motion.Add(0);
                 // These two springs at 0 are never targeted again.
                 motion.Add(0); motion.Add(0);
@@ -123,10 +124,9 @@ namespace GatherLinkWindows
                     px.Value = px.Target = Math.Max(0, Math.Min(1, p.X / Math.Max(1, ActualWidth)));
                     py.Value = py.Target = Math.Max(0, Math.Min(1, p.Y / Math.Max(1, ActualHeight)));
                     light.Value = light.Target = 1;
-                    // Sets the glint immediately in pixels, because the update delegate only runs
-                    // while some spring is still moving.
-                    reflection.Center = reflection.GradientOrigin = p;
-                    sheen.Opacity = 1;
+                    // Applies glint, rim tilt and lens pointer at once, because the springs set here
+                    // are already settled and the motion only runs the update while one is moving.
+                    update();
                 };
                 MouseLeave += delegate(object sender, System.Windows.Input.MouseEventArgs e)
                 {
