@@ -38,7 +38,7 @@ namespace GatherLinkWindows {
   }
   static IEnumerable<IPAddress> BroadcastAddresses(){
    var result=new HashSet<IPAddress>();
-   try{ foreach(NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces()){ if(nic.OperationalStatus!=OperationalStatus.Up || nic.NetworkInterfaceType==NetworkInterfaceType.Loopback) continue; foreach(UnicastIPAddressInformation unicast in nic.GetIPProperties().UnicastAddresses){ if(unicast.Address.AddressFamily!=AddressFamily.InterNetwork || IPAddress.IsLoopback(unicast.Address) || unicast.IPv4Mask==null) continue; byte[] ip=unicast.Address.GetAddressBytes(), mask=unicast.IPv4Mask.GetAddressBytes(), broadcast=new byte[4]; for(int i=0;i<4;i++) broadcast[i]=(byte)(ip[i] | (byte)~mask[i]); result.Add(new IPAddress(broadcast)); } } }catch(NetworkInformationException){}
+   try{ foreach(NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces()){ if(nic.OperationalStatus!=OperationalStatus.Up || nic.NetworkInterfaceType==NetworkInterfaceType.Loopback) continue; foreach(UnicastIPAddressInformation unicast in nic.GetIPProperties().UnicastAddresses){ if(unicast.Address.AddressFamily!=AddressFamily.InterNetwork || IPAddress.IsLoopback(unicast.Address) || unicast.IPv4Mask==null) continue; byte[] ip=unicast.Address.GetAddressBytes(), mask=unicast.IPv4Mask.GetAddressBytes(), broadcast=new byte[4]; for(int i=0;i<4;i++) broadcast[i]=(byte)(ip[i] | ~mask[i]); result.Add(new IPAddress(broadcast)); } } }catch(NetworkInformationException){}
    if(result.Count==0) result.Add(IPAddress.Broadcast);
    return result;
   }
